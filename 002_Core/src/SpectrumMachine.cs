@@ -416,12 +416,15 @@ namespace Core
             byte bakHigh = Memory.Read((ushort)(Cpu.SP - 1));
 
             // The 48K format keeps the PC only on the stack, so the PC is pushed in the same
-            // little-endian order that a RET pops.
-            Cpu.SP = (ushort)(Cpu.SP - 2);
+            // little-endian order that a RET pops. The 128K format keeps it in its trailer.
+            if (CurrentModel == MachineModel.Spectrum48K)
+            {
+                Cpu.SP = (ushort)(Cpu.SP - 2);
 
-            // Patch last active PC
-            Memory.Write(Cpu.SP, (byte)(Cpu.PC & 0xFF));
-            Memory.Write((ushort)(Cpu.SP + 1), (byte)(Cpu.PC >> 8));
+                // Patch last active PC
+                Memory.Write(Cpu.SP, (byte)(Cpu.PC & 0xFF));
+                Memory.Write((ushort)(Cpu.SP + 1), (byte)(Cpu.PC >> 8));
+            }
 
             using (var fs = new FileStream(filepath, FileMode.Create))
             using (var writer = new BinaryWriter(fs))
@@ -448,8 +451,8 @@ namespace Core
 
                 // 21-25: Back to Primary Registers
                 writer.Write(Cpu.AF.Low); writer.Write(Cpu.AF.High);
-                // This SP is the lowered one, pointing at the pushed PC, so a loader pops the PC
-                // and ends with the original SP.
+                // For 48K this SP is the lowered one, pointing at the pushed PC, so a loader pops
+                // the PC and ends with the original SP.
                 writer.Write((byte)(Cpu.SP & 0xFF));
                 writer.Write((byte)(Cpu.SP >> 8));
                 writer.Write((byte)Cpu.InterruptMode);
@@ -520,7 +523,11 @@ namespace Core
             }
 
             // 1. Switch Machine Model to match the file format perfectly!
-            SetMachineModel(is128KSnap ? MachineModel.Spectrum128K : MachineModel.Spectrum48K);
+            SetMachineModel(is128KSnap ? MachineModel.SpectrumPlus2A : MachineModel.Spectrum48K);
+            // The change takes effect now: the deferred reset would wipe the RAM and registers
+            // loaded below, and 48K paging would ignore the 128K paging byte.
+            _pendingReset = false;
+            Memory.ResetPaging(CurrentModel);
 
             // 2. Restore CPU
             Cpu.I = snaData[0x00];
@@ -539,8 +546,8 @@ namespace Core
 
             // Set the interrupt flag state through EI / DI
             bool iff2 = (snaData[0x13] & 0x04) != 0;
-            // IFF2 is set by executing EI or DI rather than by writing it directly. The same goes
-            // for the interrupt mode below, so the CPU's own handling of those opcodes applies.
+            // IFF2 is set by executing EI or DI rather than by writing it directly, so the CPU's
+            // own handling of those opcodes applies.
             if (iff2) { Cpu.ExecuteOpcode(0xFB); } else { Cpu.ExecuteOpcode(0xF3); }
 
             Cpu.R = snaData[0x14];
@@ -548,12 +555,10 @@ namespace Core
             Cpu.AF.Word = (ushort)(snaData[0x15] | (snaData[0x16] << 8));
             Cpu.SP = (ushort)(snaData[0x17] | (snaData[0x18] << 8));
 
-            // Set Interrupt Mode using exact instruction execution!
+            // Set Interrupt Mode
             byte interruptMode = snaData[0x19];
             // Mode values other than 0–2 leave the interrupt mode unchanged.
-            if (interruptMode == 0) { Cpu.ExecuteOpcode(0x46); } // IM 0
-            else if (interruptMode == 1) { Cpu.ExecuteOpcode(0x56); } // IM 1
-            else if (interruptMode == 2) { Cpu.ExecuteOpcode(0x5E); } // IM 2
+            if (interruptMode <= 2) Cpu.InterruptMode = interruptMode;
 
             // 3. Restore Border and Memory
             IoBus.BorderColourIndex = snaData[0x1A];

@@ -305,14 +305,14 @@ namespace Desktop
             // not do it themselves.
             spectrum48KToolStripMenuItem.Checked = true;
             spectrum128KPlus2AToolStripMenuItem.Checked = false;
-            _machine.SetMachineModel(Core.MachineModel.Standard48K);
+            _machine.SetMachineModel(Core.MachineModel.Spectrum48K);
         }
 
         private void spectrum128KPlus2AToolStripMenuItem_Click(object sender, EventArgs e)
         {
             spectrum48KToolStripMenuItem.Checked = false;
             spectrum128KPlus2AToolStripMenuItem.Checked = true;
-            _machine.SetMachineModel(Core.MachineModel.Spectrum128K);
+            _machine.SetMachineModel(Core.MachineModel.SpectrumPlus2A);
         }
 
         private void btnRun_Click(object sender, EventArgs e) => _machine.Resume();

@@ -1,4 +1,5 @@
 using Core.Audio;
+using Core.Interfaces;
 using Core.Memory;
 
 namespace Core.Io
@@ -7,7 +8,7 @@ namespace Core.Io
     /// Decodes port reads and writes by address bit patterns rather than full addresses, so several
     /// decodes can match one write. The ULA, paging and AY checks are separate ifs.
     /// </summary>
-    public class IO_Bus
+    public class IO_Bus : IIoBus
     {
         private MemoryBus _memory;
 
@@ -27,6 +28,9 @@ namespace Core.Io
 
 
         private TapManager _tapManager = new TapManager();
+
+        public byte Read(ushort port) => ReadPort(port);
+        public void Write(ushort port, byte value) => WritePort(port, value);
 
         public byte ReadPort(ushort portAddress)
         {

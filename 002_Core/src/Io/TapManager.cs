@@ -388,16 +388,18 @@ namespace Core.Io
                 var chunk = ExtractDataFromBlock(_currentBlock);
                 _state = TapeState.Idle;
                 _currentBlock = null;
-                return chunk;
+                if (chunk.Length > 0) return chunk;
             }
 
             _state = TapeState.Idle;
             _currentBlock = null;
 
-            if (_playQueue.Count > 0)
+            // Blocks without data (descriptions, archive info, groups, pauses) are passed over, as
+            // playback passes them over.
+            while (_playQueue.Count > 0)
             {
-                var block = _playQueue.Dequeue();
-                return ExtractDataFromBlock(block);
+                var data = ExtractDataFromBlock(_playQueue.Dequeue());
+                if (data.Length > 0) return data;
             }
             return null;
         }
