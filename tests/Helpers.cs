@@ -35,6 +35,8 @@ namespace Tests
             machine.HighSpeedMode = true;
             machine.Start();
             WaitFor(() => ScreenText(machine).Contains("1981"), () => machine.TotalFrameCount);
+            // Keys are typed at normal speed: held too long, a key repeats.
+            machine.HighSpeedMode = false;
             return machine;
         }
 
@@ -58,7 +60,8 @@ namespace Tests
         }
 
         /// <summary>
-        /// Each key is held for 3 frames and released for 3; press sets a key's row bit low.
+        /// Each key is held for 3 frames and released for 6, since the ROM takes the same key again
+        /// only after 5 frames up; press(key, true) holds it down.
         /// </summary>
         public static void Type(string text, Action<char, bool> press, Func<long> frames)
         {
@@ -71,7 +74,7 @@ namespace Tests
                 WaitFrames(frames, 3);
                 press(key, false);
                 if (symbol >= 0 && symbol % 2 == 0) press('$', false);
-                WaitFrames(frames, 3);
+                WaitFrames(frames, 6);
             }
         }
 
