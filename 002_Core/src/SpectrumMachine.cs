@@ -329,9 +329,10 @@ namespace Core
             }
             catch (Exception ex)
             {
-                // Pausing leaves _isRunning set, so the loop keeps spinning in its paused branch
-                // and Start cannot launch a second one.
+                // Pausing leaves _isRunning set, so Start cannot launch a second loop. This one
+                // has ended, so a new one takes over and spins in its paused branch until Resume.
                 _isPaused = true;
+                Task.Run(EmulationLoop);
                 OnMachineCrashed?.Invoke(ex.Message);
             }
         }
