@@ -739,13 +739,16 @@ namespace Core.Cpu
 
             int x = opcode >> 6, y = (opcode >> 3) & 7;
             byte value = GetReg(z);
-            switch (x)
-            {
-                case 0: SetReg(z, Shift(y, value)); break;
-                case 1: Bit(y, value, value); break;
-                case 2: SetReg(z, (byte)(value & ~(1 << y))); break;
-                default: SetReg(z, (byte)(value | (1 << y))); break;
-            }
+            if (x == 1) Bit(y, value, value);
+            else SetReg(z, CbResult(x, y, value));
+        }
+
+        // Shift y (x 0), RES y (x 2) or SET y (x 3) of the value.
+        private byte CbResult(int x, int y, byte value)
+        {
+            if (x == 0) return Shift(y, value);
+            if (x == 2) return (byte)(value & ~(1 << y));
+            return (byte)(value | (1 << y));
         }
 
         // The memory forms. The indexed ones also copy the result into register z when z is not 6.
@@ -761,11 +764,7 @@ namespace Core.Cpu
                 return;
             }
 
-            byte result;
-            if (x == 0) result = Shift(y, value);
-            else if (x == 2) result = (byte)(value & ~(1 << y));
-            else result = (byte)(value | (1 << y));
-
+            byte result = CbResult(x, y, value);
             WriteByte(address, result);
             if (indexed && z != 6) SetReg(z, result, true);
         }
