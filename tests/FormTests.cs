@@ -323,16 +323,29 @@ namespace Tests
         }
 
         [Fact]
-        public void ExitEndsTheProgram()
+        public void AWrongFileShowsItsMessageAndExitEndsTheProgram()
         {
             string exe = typeof(Form1).Assembly.Location;
             var start = new ProcessStartInfo("mono", $"\"{exe}\"") { UseShellExecute = false };
             start.EnvironmentVariables.Remove("WINMM_OUT");
+            string wrongFile = Path.GetTempFileName();
+            File.WriteAllBytes(wrongFile, new byte[3]);
             using (var program = Process.Start(start))
             {
                 Thread.Sleep(3000);
                 Assert.False(program!.HasExited);
                 string window = Xdotool("search --sync --name Welrano").Split('\n')[0];
+
+                // File > Open > SNA with a 3-byte file: its message shows and the window stays.
+                Xdotool($"mousemove --window {window} 28 10 click 1 sleep 0.5 mousemove --window {window} 61 34 sleep 0.5 mousemove --window {window} 250 34 sleep 0.3 mousemove --window {window} 257 79 sleep 0.3 click 1");
+                Thread.Sleep(2000);
+                Xdotool($"type {wrongFile}");
+                Xdotool("key Return");
+                Thread.Sleep(2000);
+                Assert.False(program.HasExited);
+                Assert.NotEmpty(Xdotool("search --name ^Error$"));
+                Xdotool("key Return");
+                Thread.Sleep(500);
                 Xdotool($"mousemove --window {window} 28 10 click 1");
                 Thread.Sleep(500);
                 Xdotool($"mousemove --window {window} 61 78 click 1");
