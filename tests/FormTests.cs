@@ -94,7 +94,8 @@ namespace Tests
         [Fact]
         public void StartBootsTheRomDrawsTheScreenAndShowsStatsInTheTitle()
         {
-            Spectrum.WaitFor(() => _window.Ui(() => _window.Form.Text).Contains("FPS"), () => _window.Form.TotalFrameCount);
+            // The title is written every 50 frames: frame 100 ends the first 50 at normal speed since the reset.
+            Spectrum.WaitFor(() => _window.Form.TotalFrameCount > 100, () => _window.Form.TotalFrameCount);
             Assert.Matches(@"^Welrano Sinclair ZX Spectrum 48K - 2026 - FPS: \d+\.\d - Tape Loaded: False$", _window.Ui(() => _window.Form.Text));
             var border = _window.Ui(() => _window.Field<System.Drawing.Bitmap>("_screenBitmap").GetPixel(0, 0));
             Assert.Equal(unchecked((int)0xFFD7D7D7), border.ToArgb());
