@@ -330,14 +330,27 @@ namespace Tests
             var start = new ProcessStartInfo("mono", $"\"{exe}\"") { UseShellExecute = false };
             start.EnvironmentVariables.Remove("WINMM_OUT");
             string wrongFile = Path.GetTempFileName();
-            File.WriteAllBytes(wrongFile, new byte[3]);
+            File.WriteAllBytes(wrongFile, new byte[1]);
+
+            // File > Open > TAP and SNA: the message shows, and after OK the machine runs on.
+            foreach (string item in new[] { "tAPToolStripMenuItem", "sNAToolStripMenuItem" })
+            {
+                _window.Form.BeginInvoke(new Action(() => _window.Field<ToolStripMenuItem>(item).PerformClick()));
+                Thread.Sleep(2000);
+                Xdotool($"type {wrongFile}");
+                Xdotool("key Return");
+                Spectrum.WaitFor(() => _window.Ui(() => Application.OpenForms.Cast<Form>().Any(f => f.Text == "Error")), () => _window.Form.TotalFrameCount);
+                _window.Ui(() => { Application.OpenForms.Cast<Form>().Single(f => f.Text == "Error").Close(); return 0; });
+                _window.WaitFrames(5);
+            }
+
             using (var program = Process.Start(start))
             {
                 Thread.Sleep(3000);
                 Assert.False(program!.HasExited);
                 string window = Xdotool("search --sync --name Welrano").Split('\n')[0];
 
-                // File > Open > SNA with a 3-byte file: its message shows and the window stays.
+                // File > Open > SNA with a 1-byte file: its message shows and the window stays.
                 Xdotool($"mousemove --window {window} 28 10 click 1 sleep 0.5 mousemove --window {window} 61 34 sleep 0.5 mousemove --window {window} 250 34 sleep 0.3 mousemove --window {window} 257 79 sleep 0.3 click 1");
                 Thread.Sleep(2000);
                 Xdotool($"type {wrongFile}");

@@ -22,12 +22,15 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData(MachineModel.Spectrum48K, MachineModel.SpectrumPlus2A)]
-        [InlineData(MachineModel.SpectrumPlus2A, MachineModel.Spectrum48K)]
-        public void SnapshotSavedFromOneModelResumesInTheOther(MachineModel saved, MachineModel loader)
+        [InlineData(MachineModel.Spectrum48K, MachineModel.SpectrumPlus2A, "")]
+        [InlineData(MachineModel.SpectrumPlus2A, MachineModel.Spectrum48K, "")]
+        // Bank 5 paged at 0xC000 too, with BASIC's stack moved below it: the file holds it twice.
+        [InlineData(MachineModel.SpectrumPlus2A, MachineModel.Spectrum48K, "clear 32767: out 32765,21: ")]
+        public void SnapshotSavedFromOneModelResumesInTheOther(MachineModel saved, MachineModel loader, string paging)
         {
             var source = Spectrum.Boot(saved);
-            Spectrum.Type(source, "for i=1 to 9e9: next i\n");
+            Spectrum.Type(source, paging + "for i=1 to 9e9: next i\n");
+            if (paging != "") Spectrum.WaitFor(() => source.Memory.CurrentRamBankSlot3 == 5, () => source.TotalFrameCount);
             PauseAndSettle(source);
             string file = Path.GetTempFileName();
             source.SaveSnapshot(file);

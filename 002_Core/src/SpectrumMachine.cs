@@ -166,13 +166,13 @@ namespace Core
 
                         _pendingReset = false;
                     }
-                    // While paused, the scanline count and the stopwatch restart. On resume the 20
-                    // ms pacing then measures from zero instead of sleeping off, or catching up
-                    // on, the paused time.
+                    // While paused, the stopwatch restarts and the scanline count keeps only its
+                    // line within the frame. On resume the 20 ms pacing then measures from zero
+                    // instead of sleeping off, or catching up on, the paused time.
                     if (_isPaused)
                     {
                         sw.Restart(); // Prime the clock so it doesn't spin upon resume
-                        currentScanline = 0;
+                        currentScanline %= 312;
                         Thread.Sleep(10);
                         continue;
                     }
@@ -224,7 +224,7 @@ namespace Core
                             // Prime the clocks so it doesn't catch up or panic!
                             sw.Restart();
                             frameSw.Restart();
-                            currentScanline = 0;
+                            currentScanline %= 312;
                             // The counter is in samples, not T-states: the current T-state count
                             // divided by 79.365 T-states per sample gives the sample index that
                             // matches "now".
@@ -405,8 +405,9 @@ namespace Core
         /// <summary>
         /// Writes a .SNA file. The 27-byte header is followed by 49152 bytes of RAM, so a 48K
         /// snapshot is 27 + 49152 = 49179 bytes. For 128K, 4 more bytes and five further 16 KB
-        /// banks give 131103 bytes. The PC is pushed onto the emulated stack for the duration of
-        /// the write and the two displaced bytes are put back afterwards.
+        /// banks give 131103 bytes, or six banks and 147487 bytes when bank 2 or 5 is paged. The PC
+        /// is pushed onto the emulated stack for the duration of the write and the two displaced
+        /// bytes are put back afterwards, also when the write fails.
         /// </summary>
         public void SaveSnapshot(string filepath)
         {
@@ -427,97 +428,103 @@ namespace Core
                 Memory.Write((ushort)(Cpu.SP + 1), (byte)(Cpu.PC >> 8));
             }
 
-            using (var fs = new FileStream(filepath, FileMode.Create))
-            using (var writer = new BinaryWriter(fs))
+            try
             {
-                // 0-8: CPU Alternate/Primary Registers
-                writer.Write(Cpu.I);
-                // Register pairs are stored low byte first, in the order the format's offsets 1–18
-                // require.
-                writer.Write(Cpu.HL_Prime.Low); writer.Write(Cpu.HL_Prime.High);
-                writer.Write(Cpu.DE_Prime.Low); writer.Write(Cpu.DE_Prime.High);
-                writer.Write(Cpu.BC_Prime.Low); writer.Write(Cpu.BC_Prime.High);
-                writer.Write(Cpu.AF_Prime.Low); writer.Write(Cpu.AF_Prime.High);
-                writer.Write(Cpu.HL.Low); writer.Write(Cpu.HL.High);
-                writer.Write(Cpu.DE.Low); writer.Write(Cpu.DE.High);
-                writer.Write(Cpu.BC.Low); writer.Write(Cpu.BC.High);
-                writer.Write(Cpu.IY.Low); writer.Write(Cpu.IY.High);
-                writer.Write(Cpu.IX.Low); writer.Write(Cpu.IX.High);
-
-                // 19: Interrupt Flag Register (Bit 2 = IFF2)
-                writer.Write((byte)(Cpu.IFF2 ? 0x04 : 0x00));
-
-                // 20: R Register
-                writer.Write(Cpu.R);
-
-                // 21-25: Back to Primary Registers
-                writer.Write(Cpu.AF.Low); writer.Write(Cpu.AF.High);
-                // For 48K this SP is the lowered one, pointing at the pushed PC, so a loader pops
-                // the PC and ends with the original SP.
-                writer.Write((byte)(Cpu.SP & 0xFF));
-                writer.Write((byte)(Cpu.SP >> 8));
-                writer.Write((byte)Cpu.InterruptMode);
-
-                // 26: Border Color
-                writer.Write(IoBus.BorderColourIndex);
-
-                // 27+: 48K View
-                if (CurrentModel == MachineModel.Spectrum48K)
+                using (var fs = new FileStream(filepath, FileMode.Create))
+                using (var writer = new BinaryWriter(fs))
                 {
-                    // All 48 KB are read through the bus, so they follow the current mapping of
-                    // slots 1–3.
-                    for (int i = 0x4000; i <= 0xFFFF; i++)
+                    // 0-8: CPU Alternate/Primary Registers
+                    writer.Write(Cpu.I);
+                    // Register pairs are stored low byte first, in the order the format's offsets 1–18
+                    // require.
+                    writer.Write(Cpu.HL_Prime.Low); writer.Write(Cpu.HL_Prime.High);
+                    writer.Write(Cpu.DE_Prime.Low); writer.Write(Cpu.DE_Prime.High);
+                    writer.Write(Cpu.BC_Prime.Low); writer.Write(Cpu.BC_Prime.High);
+                    writer.Write(Cpu.AF_Prime.Low); writer.Write(Cpu.AF_Prime.High);
+                    writer.Write(Cpu.HL.Low); writer.Write(Cpu.HL.High);
+                    writer.Write(Cpu.DE.Low); writer.Write(Cpu.DE.High);
+                    writer.Write(Cpu.BC.Low); writer.Write(Cpu.BC.High);
+                    writer.Write(Cpu.IY.Low); writer.Write(Cpu.IY.High);
+                    writer.Write(Cpu.IX.Low); writer.Write(Cpu.IX.High);
+
+                    // 19: Interrupt Flag Register (Bit 2 = IFF2)
+                    writer.Write((byte)(Cpu.IFF2 ? 0x04 : 0x00));
+
+                    // 20: R Register
+                    writer.Write(Cpu.R);
+
+                    // 21-25: Back to Primary Registers
+                    writer.Write(Cpu.AF.Low); writer.Write(Cpu.AF.High);
+                    // For 48K this SP is the lowered one, pointing at the pushed PC, so a loader pops
+                    // the PC and ends with the original SP.
+                    writer.Write((byte)(Cpu.SP & 0xFF));
+                    writer.Write((byte)(Cpu.SP >> 8));
+                    writer.Write((byte)Cpu.InterruptMode);
+
+                    // 26: Border Color
+                    writer.Write(IoBus.BorderColourIndex);
+
+                    // 27+: 48K View
+                    if (CurrentModel == MachineModel.Spectrum48K)
                     {
-                        writer.Write(Memory.Read((ushort)i));
-                    }
-                }
-                // --- 131,103 byte 128K .SNA Format ---
-                else
-                {
-                    // Bank order matters: banks 5, 2 and the paged bank come first, then the
-                    // 4-byte trailer, then the remaining banks in ascending order. LoadSnapshot
-                    // reads them back in the same order.
-                    int currentVisibleBank = Memory.CurrentRamBankSlot3;
-
-                    // 0x4000 - 0x7FFF (Bank 5)
-                    writer.Write(Memory.GetRamBank(5));
-
-                    // 0x8000 - 0xBFFF (Bank 2)
-                    writer.Write(Memory.GetRamBank(2));
-
-                    // 0xC000 - 0xFFFF (Currently Mapped Bank)
-                    writer.Write(Memory.GetRamBank(currentVisibleBank));
-
-                    // Write PC again in 128K mode according to spec, followed by 0x7FFD value and Disk motor byte(0)
-                    writer.Write((byte)(Cpu.PC & 0xFF));
-                    writer.Write((byte)(Cpu.PC >> 8));
-                    writer.Write(Memory.Port7FFD);
-                    writer.Write((byte)0);
-
-                    // Write the remaining banks in numerical sequential order (skipping Bank 5, 2, and the active visible bank)
-                    for (int b = 0; b < 8; b++)
-                    {
-                        if (b != 5 && b != 2 && b != currentVisibleBank)
+                        // All 48 KB are read through the bus, so they follow the current mapping of
+                        // slots 1–3.
+                        for (int i = 0x4000; i <= 0xFFFF; i++)
                         {
-                            writer.Write(Memory.GetRamBank(b));
+                            writer.Write(Memory.Read((ushort)i));
+                        }
+                    }
+                    // --- 131,103 (or 147,487) byte 128K .SNA Format ---
+                    else
+                    {
+                        // Bank order matters: banks 5, 2 and the paged bank come first, then the
+                        // 4-byte trailer, then the remaining banks in ascending order. LoadSnapshot
+                        // reads them back in the same order.
+                        int currentVisibleBank = Memory.CurrentRamBankSlot3;
+
+                        // 0x4000 - 0x7FFF (Bank 5)
+                        writer.Write(Memory.GetRamBank(5));
+
+                        // 0x8000 - 0xBFFF (Bank 2)
+                        writer.Write(Memory.GetRamBank(2));
+
+                        // 0xC000 - 0xFFFF (Currently Mapped Bank)
+                        writer.Write(Memory.GetRamBank(currentVisibleBank));
+
+                        // Write PC again in 128K mode according to spec, followed by 0x7FFD value and Disk motor byte(0)
+                        writer.Write((byte)(Cpu.PC & 0xFF));
+                        writer.Write((byte)(Cpu.PC >> 8));
+                        writer.Write(Memory.Port7FFD);
+                        writer.Write((byte)0);
+
+                        // Write the remaining banks in numerical sequential order (skipping Bank 5, 2, and the active visible bank)
+                        for (int b = 0; b < 8; b++)
+                        {
+                            if (b != 5 && b != 2 && b != currentVisibleBank)
+                            {
+                                writer.Write(Memory.GetRamBank(b));
+                            }
                         }
                     }
                 }
             }
-
-            // Restore original bytes to the virtual computer memory space
-            Cpu.SP = realReturnAddress;
-            Memory.Write((ushort)(realReturnAddress - 2), bakLow);
-            Memory.Write((ushort)(realReturnAddress - 1), bakHigh);
+            finally
+            {
+                // Restore original bytes to the virtual computer memory space
+                Cpu.SP = realReturnAddress;
+                Memory.Write((ushort)(realReturnAddress - 2), bakLow);
+                Memory.Write((ushort)(realReturnAddress - 1), bakHigh);
+            }
         }
 
         /// <summary>
-        /// Only the two .SNA sizes are accepted, 49179 and 131103 bytes. The header offsets below
-        /// follow the layout written by SaveSnapshot.
+        /// Only the three .SNA sizes are accepted, 49179, 131103 and 147487 bytes. The header offsets
+        /// below follow the layout written by SaveSnapshot.
         /// </summary>
         public void LoadSnapshot(byte[] snaData)
         {
-            bool is128KSnap = snaData.Length == 131103;
+            // A 128K file whose paged bank is 2 or 5 holds that bank twice and is 16 KB longer.
+            bool is128KSnap = snaData.Length == 131103 || snaData.Length == 147487;
             if (snaData.Length != 49179 && !is128KSnap)
             {
                 throw new Exception($"Invalid SNA File Size! Got {snaData.Length} bytes.");
@@ -584,7 +591,7 @@ namespace Core
                 Cpu.SP++;
                 Cpu.PC = (ushort)((highPC << 8) | lowPC);
             }
-            // 128K SNA Format (131103 bytes)                          
+            // 128K SNA Format (131103 or 147487 bytes)                        
             // RAM banks are copied straight into the physical bank buffers.
             else
             {

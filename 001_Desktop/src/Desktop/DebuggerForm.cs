@@ -178,20 +178,20 @@ public partial class DebuggerForm : Form
         // first.
         int numberOfItemsToView = 5;
 
-        ushort stackPointer = _cpu.SP;
+        int stackPointer = _cpu.SP;
 
         for (int i = 0; i < numberOfItemsToView; i++)
         {
             // Prevent crash if stack goes beyond 0xFFFF
-            if (stackPointer >= 0xFFFE)
+            if (stackPointer > 0xFFFE)
             {
-                // Once the pointer reaches 0xFFFE or above, a marker is listed and the loop ends.
-                // Example: SP 0xFFFA lists 0xFFFA and 0xFFFC, then shows the marker at 0xFFFE.
+                // Once the pointer passes 0xFFFE, a marker is listed and the loop ends. Example:
+                // SP 0xFFFA lists 0xFFFA, 0xFFFC and 0xFFFE, then shows the marker at 10000.
                 lstStack.Items.Add($"{stackPointer:X4}: [End of Mem]");
                 break;
             }
 
-            byte lowByte = _memoryBus.Read(stackPointer);
+            byte lowByte = _memoryBus.Read((ushort)stackPointer);
             byte highByte = _memoryBus.Read((ushort)(stackPointer + 1));
             // Stack words are stored low byte first, so bytes 34 at SP and 12 at SP + 1 show as
             // 1234.
@@ -199,7 +199,8 @@ public partial class DebuggerForm : Form
 
             lstStack.Items.Add($"{stackPointer:X4}: {stackValue:X4}");
 
-            // The check above keeps the pointer at 0xFFFD or below here, so adding 2 never wraps.
+            // The check above keeps the pointer at 0xFFFE or below here, and as an int it does not
+            // wrap past 0xFFFF.
             stackPointer += 2;
         }
     }

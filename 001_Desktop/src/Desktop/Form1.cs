@@ -368,17 +368,27 @@ namespace Desktop
         {
             _machine.Pause();
             // The machine is paused while the modal dialog is open and resumed afterwards, whether
-            // or not a file was chosen.
-            using (OpenFileDialog openFileDialog = new OpenFileDialog())
+            // or not a file was chosen and whether or not it loads.
+            try
             {
-                openFileDialog.Filter = "Spectrum TAP Files|*.tap";
-                if (openFileDialog.ShowDialog() == DialogResult.OK)
+                using (OpenFileDialog openFileDialog = new OpenFileDialog())
                 {
-                    byte[] data = File.ReadAllBytes(openFileDialog.FileName);
-                    _machine.TapeDeck.LoadTapData(data);
+                    openFileDialog.Filter = "Spectrum TAP Files|*.tap";
+                    if (openFileDialog.ShowDialog() == DialogResult.OK)
+                    {
+                        byte[] data = File.ReadAllBytes(openFileDialog.FileName);
+                        _machine.TapeDeck.LoadTapData(data);
+                    }
                 }
             }
-            _machine.Resume();
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+            finally
+            {
+                _machine.Resume();
+            }
         }
 
 
@@ -518,31 +528,51 @@ namespace Desktop
         private void openSNAToolStripMenuItem_Click(object sender, EventArgs e)
         {
             _machine.Pause();
-            using (OpenFileDialog ofd = new OpenFileDialog())
+            try
             {
-                ofd.Filter = "Snapshot Files (sna,z80)|*.sna";
-                if (ofd.ShowDialog() == DialogResult.OK)
+                using (OpenFileDialog ofd = new OpenFileDialog())
                 {
-                    byte[] data = File.ReadAllBytes(ofd.FileName);
-                    _machine.LoadSnapshot(data);
+                    ofd.Filter = "Snapshot Files (sna,z80)|*.sna";
+                    if (ofd.ShowDialog() == DialogResult.OK)
+                    {
+                        byte[] data = File.ReadAllBytes(ofd.FileName);
+                        _machine.LoadSnapshot(data);
+                    }
                 }
             }
-            _machine.Resume();
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+            finally
+            {
+                _machine.Resume();
+            }
         }
 
         private void SaveSNAMenuItem_Click(object sender, EventArgs e)
         {
             // Pause and resume surround the dialog so the snapshot is saved from a frozen state.
             _machine.Pause(); // Freeze the emulator while we handle the file dialog
-            using (SaveFileDialog sfd = new SaveFileDialog())
+            try
             {
-                sfd.Filter = "Spectrum SNA Files|*.sna";
-                if (sfd.ShowDialog() == DialogResult.OK)
+                using (SaveFileDialog sfd = new SaveFileDialog())
                 {
-                    _machine.SaveSnapshot(sfd.FileName);
+                    sfd.Filter = "Spectrum SNA Files|*.sna";
+                    if (sfd.ShowDialog() == DialogResult.OK)
+                    {
+                        _machine.SaveSnapshot(sfd.FileName);
+                    }
                 }
             }
-            _machine.Resume(); // Resume execution
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+            finally
+            {
+                _machine.Resume(); // Resume execution
+            }
         }
 
         private void PollGamepad()
