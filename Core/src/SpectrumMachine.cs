@@ -24,7 +24,7 @@ namespace Core
         public ULA Ula { get; private set; }
 
         public TapManager TapeDeck { get; private set; }
-        public TzxParser? _tzxParser { get; set; }
+        public TzxParser? TzxParser { get; set; }
 
         // Configuration & Flags
         public bool HighSpeedMode { get; set; }
@@ -41,7 +41,7 @@ namespace Core
         public double FrameTime { get; private set; }
 
         public event Action<int[]>? OnFrameReady;
-        public event Action<double, bool>? OnStatsUpdated; // Added bool for TapeActive
+        public event Action<double, bool>? OnStatsUpdated; // The bool says whether the tape has blocks
         public event Action<string>? OnMachineCrashed;
 
         /// <summary>
@@ -75,7 +75,7 @@ namespace Core
             Memory = new MemoryBus();
             TapeDeck = new TapManager();
 
-            // IO_Bus takes the tape recorder as its "cassetteDevice"
+            // IO_Bus takes the tape recorder as its "tapManager"
             IoBus = new IO_Bus(TapeDeck, Memory);
 
             // ULA takes the IO_Bus as its "ioBus"
@@ -139,7 +139,7 @@ namespace Core
                 var frameSw = Stopwatch.StartNew();
 
                 long currentScanline = 0;
-                long lastSampleTState = 0;
+                long sampleCount = 0;
                 double sumFrameTimeMs = 0;
 
                 bool wasHighSpeed = false;
@@ -156,7 +156,7 @@ namespace Core
 
                         // Reset all local tracking variables so the loop cleanly restarts!
                         currentScanline = 0;
-                        lastSampleTState = 0;
+                        sampleCount = 0;
                         // Cpu.Reset brings TotalTStates back to 0, so the first frame boundary is
                         // set absolutely rather than relative to the old count.
                         nextFrameTStates = 69888;
@@ -188,7 +188,7 @@ namespace Core
 
                     // TotalTStates is snapshotted before the fast-load hook and the step, so the
                     // extra 100 T-states added below are also fed to the tape deck.
-                    long foo = Cpu.TotalTStates;
+                    long tStatesBefore = Cpu.TotalTStates;
 
                     // Instant load intercept
                     if (EnableFastLoad && Cpu.PC == 0x556 && TapeDeck.HasBlocks)
@@ -204,7 +204,7 @@ namespace Core
                     Cpu.Step();
                     // The tape deck consumes this delta, which includes contention wait states and
                     // any fast-load bonus.
-                    int tStates = (int)(Cpu.TotalTStates - foo);
+                    int tStates = (int)(Cpu.TotalTStates - tStatesBefore);
 
                     // Pump the Tape Player independently
                     TapeDeck.Update(tStates);
@@ -225,10 +225,10 @@ namespace Core
                             sw.Restart();
                             frameSw.Restart();
                             currentScanline %= 312;
-                            // The counter is in samples, not T-states: the current T-state count
+                            // The counter is in samples: the current T-state count
                             // divided by 79.365 T-states per sample gives the sample index that
                             // matches "now".
-                            lastSampleTState = (long)(Cpu.TotalTStates / 79.365);
+                            sampleCount = (long)(Cpu.TotalTStates / 79.365);
                             wasHighSpeed = false;
                         }
                     }
@@ -241,7 +241,7 @@ namespace Core
                         // Catches up on all the samples that are due. One instruction of up to
                         // about 23 T-states usually yields zero or one sample, and a large delta,
                         // such as the fast-load bonus, yields several.
-                        while (Cpu.TotalTStates >= (long)(lastSampleTState * 79.365))
+                        while (Cpu.TotalTStates >= (long)(sampleCount * 79.365))
                         {
                             // Read direct pin states from the IO_Bus!
                             bool mixedSpeakerBit = IoBus.BeeperState ^ TapeDeck.EarBit;
@@ -253,7 +253,7 @@ namespace Core
                                 ay.FreqB, ay.VolB,
                                 ay.FreqC, ay.VolC);
 
-                            lastSampleTState++;
+                            sampleCount++;
                         }
                     }
 
@@ -411,7 +411,7 @@ namespace Core
         /// </summary>
         public void SaveSnapshot(string filepath)
         {
-            ushort realReturnAddress = Cpu.SP;
+            ushort originalSP = Cpu.SP;
 
             // Save the original bytes we are about to overwrite on the stack!
             byte bakLow = Memory.Read((ushort)(Cpu.SP - 2));
@@ -511,9 +511,9 @@ namespace Core
             finally
             {
                 // Restore original bytes to the virtual computer memory space
-                Cpu.SP = realReturnAddress;
-                Memory.Write((ushort)(realReturnAddress - 2), bakLow);
-                Memory.Write((ushort)(realReturnAddress - 1), bakHigh);
+                Cpu.SP = originalSP;
+                Memory.Write((ushort)(originalSP - 2), bakLow);
+                Memory.Write((ushort)(originalSP - 1), bakHigh);
             }
         }
 

@@ -8,7 +8,7 @@ namespace Core.Io;
 public class ULA
 {
     private readonly MemoryBus _memoryBus;
-    private readonly IO_Bus _simpleIoBus;
+    private readonly IO_Bus _ioBus;
 
     // 32 * 8 = 256 pixels wide
     // 24 * 8 = 192 pixels tall
@@ -34,7 +34,7 @@ public class ULA
     public ULA(MemoryBus memoryBus, IO_Bus ioBus)
     {
         _memoryBus = memoryBus;
-        _simpleIoBus = ioBus;
+        _ioBus = ioBus;
         FrameBuffer = new int[ScreenWidth * ScreenHeight];
     }
 
@@ -77,7 +77,7 @@ public class ULA
 
         int canvasRowOffset = scanline - 32;
         // BorderColourIndex selects a normal (non-bright) entry and must be 0 to 15.
-        int borderColour = SpectrumColours[_simpleIoBus.BorderColourIndex]; 
+        int borderColour = SpectrumColours[_ioBus.BorderColourIndex]; 
         
         // If we are inside the top or bottom border strip, just paint a solid border color line
         if (scanline < 64 || scanline > 255)
