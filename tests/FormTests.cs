@@ -67,7 +67,7 @@ namespace Tests
             Machine.Breakpoint = null;
             Click("spectrum48KToolStripMenuItem");
             Click("runToolStripMenuItem");
-            Click("resetToolStripMenuItem1");
+            Click("resetToolStripMenuItem");
             Spectrum.WaitFor(() => Form.TotalFrameCount < 50, () => Form.TotalFrameCount);
             WaitForScreen("1981");
             // The editor takes keys a little after the message shows.
@@ -133,7 +133,7 @@ namespace Tests
             _window.Machine.Memory.Write(0xC000, 0x77);
             Assert.Equal(0x77, _window.Machine.Memory.GetRamBank(3)[0]);
 
-            _window.Click("resetToolStripMenuItem1");
+            _window.Click("resetToolStripMenuItem");
             Spectrum.WaitFor(() => _window.Form.TotalFrameCount < 50, () => _window.Form.TotalFrameCount);
             _window.WaitForScreen("1981");
             Assert.Equal(0, _window.Machine.Memory.Port7FFD & 0x07);
@@ -146,7 +146,7 @@ namespace Tests
         [Fact]
         public void PauseStopsFramesStepRunsOneInstructionAndRunResumes()
         {
-            _window.Click("resetToolStripMenuItem");
+            _window.Click("pauseToolStripMenuItem");
             Thread.Sleep(100);
             long frames = _window.Form.TotalFrameCount;
             Thread.Sleep(300);

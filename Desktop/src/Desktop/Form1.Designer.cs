@@ -42,9 +42,9 @@ namespace Desktop
             this.spectrum48KToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.spectrum128KPlus2AToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.runToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
-            this.resetToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.pauseToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.stepToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
-            this.resetToolStripMenuItem1 = new System.Windows.Forms.ToolStripMenuItem();
+            this.resetToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.viewToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.debuggerToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             this.optionsToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
@@ -147,9 +147,9 @@ namespace Desktop
             this.spectrum48KToolStripMenuItem,
             this.spectrum128KPlus2AToolStripMenuItem,
             this.runToolStripMenuItem,
-            this.resetToolStripMenuItem,
+            this.pauseToolStripMenuItem,
             this.stepToolStripMenuItem,
-            this.resetToolStripMenuItem1});
+            this.resetToolStripMenuItem});
             this.machineToolStripMenuItem.Name = "machineToolStripMenuItem";
             this.machineToolStripMenuItem.Size = new System.Drawing.Size(79, 24);
             this.machineToolStripMenuItem.Text = "Machine";
@@ -177,12 +177,12 @@ namespace Desktop
             this.runToolStripMenuItem.Text = "Run";
             this.runToolStripMenuItem.Click += new System.EventHandler(this.btnRun_Click);
             // 
-            // resetToolStripMenuItem
+            // pauseToolStripMenuItem
             // 
-            this.resetToolStripMenuItem.Name = "resetToolStripMenuItem";
-            this.resetToolStripMenuItem.Size = new System.Drawing.Size(157, 26);
-            this.resetToolStripMenuItem.Text = "Pause";
-            this.resetToolStripMenuItem.Click += new System.EventHandler(this.btnPause_Click);
+            this.pauseToolStripMenuItem.Name = "pauseToolStripMenuItem";
+            this.pauseToolStripMenuItem.Size = new System.Drawing.Size(157, 26);
+            this.pauseToolStripMenuItem.Text = "Pause";
+            this.pauseToolStripMenuItem.Click += new System.EventHandler(this.btnPause_Click);
             // 
             // stepToolStripMenuItem
             // 
@@ -191,12 +191,12 @@ namespace Desktop
             this.stepToolStripMenuItem.Text = "Step";
             this.stepToolStripMenuItem.Click += new System.EventHandler(this.btnStep_Click);
             // 
-            // resetToolStripMenuItem1
+            // resetToolStripMenuItem
             // 
-            this.resetToolStripMenuItem1.Name = "resetToolStripMenuItem1";
-            this.resetToolStripMenuItem1.Size = new System.Drawing.Size(157, 26);
-            this.resetToolStripMenuItem1.Text = "Reset";
-            this.resetToolStripMenuItem1.Click += new System.EventHandler(this.btnReset_Click);
+            this.resetToolStripMenuItem.Name = "resetToolStripMenuItem";
+            this.resetToolStripMenuItem.Size = new System.Drawing.Size(157, 26);
+            this.resetToolStripMenuItem.Text = "Reset";
+            this.resetToolStripMenuItem.Click += new System.EventHandler(this.btnReset_Click);
             // 
             // viewToolStripMenuItem
             // 
@@ -280,9 +280,9 @@ namespace Desktop
         private System.Windows.Forms.ToolStripMenuItem debuggerToolStripMenuItem;
         private System.Windows.Forms.ToolStripMenuItem machineToolStripMenuItem;
         private System.Windows.Forms.ToolStripMenuItem runToolStripMenuItem;
-        private System.Windows.Forms.ToolStripMenuItem resetToolStripMenuItem;
+        private System.Windows.Forms.ToolStripMenuItem pauseToolStripMenuItem;
         private System.Windows.Forms.ToolStripMenuItem stepToolStripMenuItem;
-        private System.Windows.Forms.ToolStripMenuItem resetToolStripMenuItem1;
+        private System.Windows.Forms.ToolStripMenuItem resetToolStripMenuItem;
         private System.Windows.Forms.ToolStripMenuItem optionsToolStripMenuItem;
         private System.Windows.Forms.ToolStripMenuItem HighSpeedToolStripMenuItem;
         private System.Windows.Forms.ToolStripMenuItem includedToolStripMenuItem;

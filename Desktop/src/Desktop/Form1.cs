@@ -6,6 +6,7 @@ using System.Runtime.InteropServices;
 using Vortice.XInput;
 using Core;
 using Core.Interfaces;
+using Core.Io;
 
 namespace Desktop
 {
@@ -80,11 +81,11 @@ namespace Desktop
                 HighSpeedToolStripMenuItem.Checked = _machine.HighSpeedMode;
 
                 // Load ROMs
-                _machine.LoadRom(RomLoader.Load("plus3-0.rom"), (byte)0);
-                _machine.LoadRom(RomLoader.Load("plus3-1.rom"), (byte)1);
-                _machine.LoadRom(RomLoader.Load("plus3-2.rom"), (byte)2);
-                _machine.LoadRom(RomLoader.Load("plus3-3.rom"), (byte)3);
-                _machine.LoadRom(RomLoader.Load("48.rom"), (byte)4);
+                _machine.LoadRom(RomLoader.Load("plus3-0.rom"), 0);
+                _machine.LoadRom(RomLoader.Load("plus3-1.rom"), 1);
+                _machine.LoadRom(RomLoader.Load("plus3-2.rom"), 2);
+                _machine.LoadRom(RomLoader.Load("plus3-3.rom"), 3);
+                _machine.LoadRom(RomLoader.Load("48.rom"), 4);
                 _machine.Start();
             }
             catch (System.Exception ex)
@@ -127,8 +128,8 @@ namespace Desktop
         private void UpdateScreenBitmap(int[] pixels)
         {
             // Create a new bitmap from the unmanaged/managed memory array the CPU gave us
-            Bitmap bmp = new Bitmap(320, 256, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-            var bmpData = bmp.LockBits(new Rectangle(0, 0, 320, 256),
+            Bitmap bmp = new Bitmap(ULA.ScreenWidth, ULA.ScreenHeight, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            var bmpData = bmp.LockBits(new Rectangle(0, 0, ULA.ScreenWidth, ULA.ScreenHeight),
                                        System.Drawing.Imaging.ImageLockMode.WriteOnly,
                                        bmp.PixelFormat);
 
@@ -363,7 +364,6 @@ namespace Desktop
             }
 
         }
-        //========== loadTAPToolStripMenuItem_Click ==========
         private void loadTAPToolStripMenuItem_Click(object sender, EventArgs e)
         {
             _machine.Pause();
@@ -582,20 +582,20 @@ namespace Desktop
             {
                 // Kempston bits are active-high, unlike the keyboard rows. Example: Right + Fire
                 // gives 0x11.
-                byte sinclairState = 0;
+                byte kempstonState = 0;
 
                 // Map Xbox buttons to the Kempston joystick format
                 // 1 = Pressed, 0 = Released
-                if (state.Gamepad.Buttons.HasFlag(GamepadButtons.DPadRight)) sinclairState |= 0x01;
-                if (state.Gamepad.Buttons.HasFlag(GamepadButtons.DPadLeft)) sinclairState |= 0x02;
-                if (state.Gamepad.Buttons.HasFlag(GamepadButtons.DPadDown)) sinclairState |= 0x04;
-                if (state.Gamepad.Buttons.HasFlag(GamepadButtons.DPadUp)) sinclairState |= 0x08;
+                if (state.Gamepad.Buttons.HasFlag(GamepadButtons.DPadRight)) kempstonState |= 0x01;
+                if (state.Gamepad.Buttons.HasFlag(GamepadButtons.DPadLeft)) kempstonState |= 0x02;
+                if (state.Gamepad.Buttons.HasFlag(GamepadButtons.DPadDown)) kempstonState |= 0x04;
+                if (state.Gamepad.Buttons.HasFlag(GamepadButtons.DPadUp)) kempstonState |= 0x08;
 
                 // Map the 'A' button to Action/Fire
-                if (state.Gamepad.Buttons.HasFlag(GamepadButtons.A)) sinclairState |= 0x10;
+                if (state.Gamepad.Buttons.HasFlag(GamepadButtons.A)) kempstonState |= 0x10;
 
                 // Update the emulator core!
-                _machine.IoBus.KempstonState = sinclairState;
+                _machine.IoBus.KempstonState = kempstonState;
             }
             else
             {
