@@ -221,7 +221,7 @@ namespace Tests
 
             // A breakpoint at the frame interrupt's handler pauses there.
             _window.Ui(() => _window.Field<TextBox>("txtBreakpoint", debugger).Text = "0038");
-            _window.Ui(() => { _window.Field<Button>("btnReset", debugger).PerformClick(); return 0; });
+            _window.Ui(() => { _window.Field<Button>("btnSetBreakpoint", debugger).PerformClick(); return 0; });
             Spectrum.WaitFor(() => _window.Machine.Cpu.PC == 0x0038, () => _window.Form.TotalFrameCount);
             Thread.Sleep(200);
             Assert.Equal(0x0038, _window.Machine.Cpu.PC);
@@ -249,7 +249,7 @@ namespace Tests
             _window.Click("stepToolStripMenuItem");
             Assert.Equal(0x0039, _window.Machine.Cpu.PC);
             _window.Ui(() => _window.Field<TextBox>("txtBreakpoint", debugger).Text = "xyz");
-            _window.Ui(() => { _window.Field<Button>("btnReset", debugger).PerformClick(); return 0; });
+            _window.Ui(() => { _window.Field<Button>("btnSetBreakpoint", debugger).PerformClick(); return 0; });
             Assert.Null(_window.Form.Breakpoint);
             _window.Click("runToolStripMenuItem");
             _window.WaitFrames(5);

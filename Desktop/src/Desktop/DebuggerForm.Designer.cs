@@ -37,7 +37,7 @@ partial class DebuggerForm
         lblIff1 = new System.Windows.Forms.Label();
         lblIff2 = new System.Windows.Forms.Label();
         lblIE = new System.Windows.Forms.Label();
-        btnReset = new System.Windows.Forms.Button();
+        btnSetBreakpoint = new System.Windows.Forms.Button();
         uiUpdateTimer = new System.Windows.Forms.Timer(components);
         lblFrames = new System.Windows.Forms.Label();
         lblFPS = new System.Windows.Forms.Label();
@@ -246,16 +246,16 @@ partial class DebuggerForm
         lblIE.TabIndex = 26;
         lblIE.Text = "Interrupt Mode";
         // 
-        // btnReset
+        // btnSetBreakpoint
         // 
-        btnReset.Location = new System.Drawing.Point(651, 327);
-        btnReset.Margin = new System.Windows.Forms.Padding(2);
-        btnReset.Name = "btnReset";
-        btnReset.Size = new System.Drawing.Size(132, 27);
-        btnReset.TabIndex = 27;
-        btnReset.Text = "Set Breakpoint";
-        btnReset.UseVisualStyleBackColor = true;
-        btnReset.Click += btnSetBreakpoint_Click;
+        btnSetBreakpoint.Location = new System.Drawing.Point(651, 327);
+        btnSetBreakpoint.Margin = new System.Windows.Forms.Padding(2);
+        btnSetBreakpoint.Name = "btnSetBreakpoint";
+        btnSetBreakpoint.Size = new System.Drawing.Size(132, 27);
+        btnSetBreakpoint.TabIndex = 27;
+        btnSetBreakpoint.Text = "Set Breakpoint";
+        btnSetBreakpoint.UseVisualStyleBackColor = true;
+        btnSetBreakpoint.Click += btnSetBreakpoint_Click;
         // 
         // uiUpdateTimer
         // 
@@ -312,7 +312,7 @@ partial class DebuggerForm
         Controls.Add(lblFrameTime);
         Controls.Add(lblFPS);
         Controls.Add(lblFrames);
-        Controls.Add(btnReset);
+        Controls.Add(btnSetBreakpoint);
         Controls.Add(lblIE);
         Controls.Add(lblIff2);
         Controls.Add(lblIff1);
@@ -362,7 +362,7 @@ partial class DebuggerForm
     private System.Windows.Forms.Label lblIff1;
     private System.Windows.Forms.Label lblIff2;
     private System.Windows.Forms.Label lblIE;
-    private System.Windows.Forms.Button btnReset;
+    private System.Windows.Forms.Button btnSetBreakpoint;
     private System.Windows.Forms.Timer uiUpdateTimer;
     private System.Windows.Forms.Label lblFrames;
     private System.Windows.Forms.Label lblFPS;

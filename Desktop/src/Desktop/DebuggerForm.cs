@@ -35,7 +35,6 @@ public partial class DebuggerForm : Form
         UpdateDisplay();
         UpdateStackView();
         UpdateDisassemblyView();
-        _mainForm = mainForm;
     }
 
     /// <summary>
@@ -229,8 +228,8 @@ public partial class DebuggerForm : Form
             // carries on from 0x0000.
             int length = 1; // Default length is 1 byte (only the opcode)
             byte cbOpcode = 0;
-            int bitIndex = 0;
-            int cbRegIndicator = 0;
+            int regIndex = 0;
+            int cbGroup = 0;
             int cbBitIndicator = 0;
             // This order follows the three-bit register field, so index 6 is the memory operand at
             // HL rather than a register. The array and the CB fields are declared inside the loop,
@@ -1039,15 +1038,15 @@ public partial class DebuggerForm : Form
                     // regs. Example: CB 7E is 01 111 110, giving group 1, bit 7 and index 6, so
                     // "BIT 7, (HL)". The byte is shifted right by 6, so the group can only be 0 to
                     // 3.
-                    cbRegIndicator = cbOpcode >> 6;         // Top 2 bits: (Shift/BIT/RES/SET)
+                    cbGroup = cbOpcode >> 6;                // Top 2 bits: (Shift/BIT/RES/SET)
                     cbBitIndicator = (cbOpcode >> 3) & 0x07; // Middle 3 bits: Bit Number
-                    bitIndex = cbOpcode & 0x07;             // Bottom 3 bits: Register (Destination)
+                    regIndex = cbOpcode & 0x07;             // Bottom 3 bits: Register (Destination)
 
                     // Get the target register name
-                    regName = regs[bitIndex];
+                    regName = regs[regIndex];
 
                     // Determine the command type
-                    if (cbRegIndicator == 0)
+                    if (cbGroup == 0)
                     {
                         // Shifts (RLC, RRC, RL, RR, SLA, SRA, SLL, SRL)
                         string[] shiftNames = { "RLC", "RRC", "RL", "RR", "SLA", "SRA", "SLL", "SRL" };
@@ -1057,17 +1056,17 @@ public partial class DebuggerForm : Form
                         int shiftOp = (cbOpcode >> 3) & 0x07;
                         assembly = $"{shiftNames[shiftOp]} {regName}";
                     }
-                    else if (cbRegIndicator == 1)
+                    else if (cbGroup == 1)
                     {
                         // BIT b, R (Check bit)
                         assembly = $"BIT {cbBitIndicator}, {regName}";
                     }
-                    else if (cbRegIndicator == 2)
+                    else if (cbGroup == 2)
                     {
                         // RES b, R (Reset bit)
                         assembly = $"RES {cbBitIndicator}, {regName}";
                     }
-                    else if (cbRegIndicator == 3)
+                    else if (cbGroup == 3)
                     {
                         // SET b, R (Set bit)
                         assembly = $"SET {cbBitIndicator}, {regName}";
@@ -1381,11 +1380,11 @@ public partial class DebuggerForm : Form
                         sbyte ddDDDisp = (sbyte)_memoryBus.Read((ushort)(pc + 2));
                         cbOpcode = _memoryBus.Read((ushort)(pc + 3));
 
-                        cbRegIndicator = cbOpcode >> 6;
+                        cbGroup = cbOpcode >> 6;
                         cbBitIndicator = (cbOpcode >> 3) & 0x07;
 
                         string dsign = ddDDDisp >= 0 ? "+" : "";
-                        if (cbRegIndicator == 1)
+                        if (cbGroup == 1)
                         {
                             assembly = $"BIT {cbBitIndicator}, (IX{dsign}{ddDDDisp})";
                         }
@@ -1805,7 +1804,7 @@ public partial class DebuggerForm : Form
                             sbyte fDispCB = (sbyte)_memoryBus.Read((ushort)(pc + 2));
                             cbOpcode = _memoryBus.Read((ushort)(pc + 3));
 
-                            cbRegIndicator = cbOpcode >> 6;
+                            cbGroup = cbOpcode >> 6;
                             cbBitIndicator = (cbOpcode >> 3) & 0x07;
 
                             string fCB = fDispCB >= 0 ? "+" : "";
@@ -1813,15 +1812,15 @@ public partial class DebuggerForm : Form
                             // register bits of the final byte are not used.
                             regName = $"(IY{fCB}{fDispCB})";
 
-                            if (cbRegIndicator == 1)
+                            if (cbGroup == 1)
                             {
                                 assembly = $"BIT {cbBitIndicator}, {regName}";
                             }
-                            else if (cbRegIndicator == 2)
+                            else if (cbGroup == 2)
                             {
                                 assembly = $"RES {cbBitIndicator}, {regName}";
                             }
-                            else if (cbRegIndicator == 3)
+                            else if (cbGroup == 3)
                             {
                                 assembly = $"SET {cbBitIndicator}, {regName}";
                             }
